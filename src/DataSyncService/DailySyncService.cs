@@ -1,4 +1,5 @@
 using Evvonex.WindowsService.Utils;
+using Quartz;
 using log4net;
 using System;
 using System.Collections.Generic;
@@ -66,7 +67,7 @@ namespace Evvonex.WindowsService.DataSync
 
         public override List<BfConfigurableSetting> GetSettingList()
         {
-            var @params = new { serviceName = DailySyncRefresh.serviceName };
+            var @params = new { SERVICE = DailySyncRefresh.serviceName };
             var list = pubProvider.SelectList<DataSyncSetting>(@"SELECT A.ID,A.NAME,B.NAME GROUPNAME,SYNC_INTERVAL  FROM DATASYNC_SETTING A LEFT JOIN DATASYNC_GROUP B ON A.GROUPID=B.ID, DATASYNC_DBCONN C WHERE OFFSYNC=0 AND A.DEST=C.ID AND C.SERVICE =:SERVICE ", @params);
             DicInterval = list.ToDictionary(e => e.ID, e => e.SYNC_INTERVAL);
             return list.Select(s => new BfConfigurableSetting() { Key = s.ID.ToString(), Description = s.NAME, GroupName = s.GroupName }).ToList();

@@ -1,6 +1,7 @@
 using Evvonex.Base.DataProvider;
 using MongoDB.Bson;
 using MongoDB.Driver;
+using System;
 using System.Collections.Generic;
 using System.Data;
 
