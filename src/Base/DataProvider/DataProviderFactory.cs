@@ -7,7 +7,7 @@ namespace Evvonex.Base.DataProvider
     public static class DataProviderFactory
     {
         /// <summary>
-        /// 提供者名称 => (ADO.NET工厂, 参数前缀或位置参数标记?)
+        /// 提供者名称 => (ADO.NET工厂, 参数名前缀;"?"表示位置参数)
         /// </summary>
         private static readonly Dictionary<string, (DbProviderFactory factory, string marker)> sProviders = new Dictionary<string, (DbProviderFactory, string)>()
         {
