@@ -85,9 +85,9 @@ namespace Evvonex.WindowsService.DataSync
                 provider.BeginTransaction();
                 if (table.Rows.Count == 0) return;
                 provider.BulkCopy(table.TableName, table);
+                provider.CommitTransaction();
                 cfg.PAGEINX = pageInx;
                 cfg.Update(pubProvider);
-                provider.CommitTransaction();
             }
         }
 

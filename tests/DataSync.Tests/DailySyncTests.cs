@@ -52,6 +52,19 @@ namespace DataSync.Tests
         }
 
         [Fact]
+        public void FailedCommit_KeepsThePage()
+        {
+            Setup();
+            // a PostgreSQL destination whose AMOUNT key is checked at commit
+            TestDb.Exec(TestDb.Config, "DELETE FROM DATASYNC_DBCONN WHERE ID=3");
+            TestDb.AddConn(3, "PostgreProvider", TestDb.SrcConn + ";Search Path=dst", DailySyncRefresh.serviceName, 2, Day1);
+            TestDb.Exec(TestDb.Src, "DROP SCHEMA IF EXISTS dst CASCADE", "CREATE SCHEMA dst", "CREATE TABLE dst.DAILY_SALES(SALE_DATE DATE, AMOUNT INT UNIQUE DEFERRABLE INITIALLY DEFERRED)",
+                "INSERT INTO dst.DAILY_SALES VALUES('2000-01-01', 1)");
+            Assert.ThrowsAny<Exception>(() => new DailyJob().Run(2));
+            Assert.Null(TestDb.Config.SelectObject<DataSyncSetting>("SELECT * FROM DATASYNC_SETTING WHERE ID=2", null).PAGEINX);
+        }
+
+        [Fact]
         public async Task DailySettings_AreScheduledByDailySyncRefresh_Only()
         {
             Setup();

@@ -75,6 +75,26 @@ namespace DataSync.Tests
         }
 
         [Fact]
+        public void FailedCommit_KeepsDeleteQueue_AndCurSyncTm()
+        {
+            Setup(100);
+            // a PostgreSQL destination whose tags reference items, checked at commit
+            TestDb.Exec(TestDb.Config, "DELETE FROM DATASYNC_DBCONN WHERE ID=2");
+            TestDb.AddConn(2, "PostgreProvider", TestDb.SrcConn + ";Search Path=dst");
+            TestDb.Exec(TestDb.Src, "DROP SCHEMA IF EXISTS dst CASCADE", "CREATE SCHEMA dst", "CREATE TABLE dst.ITEMS(ID INT PRIMARY KEY, NAME VARCHAR(20))",
+                "CREATE TABLE dst.ITEM_TAGS(ID INT REFERENCES dst.ITEMS DEFERRABLE INITIALLY DEFERRED, TAG VARCHAR(20))",
+                "INSERT INTO dst.ITEMS VALUES(7, 'item7')", "INSERT INTO dst.ITEM_TAGS VALUES(7, 'tag7')", "INSERT INTO ITEM_TAGS VALUES(9, 'tag9', 50)",
+                "INSERT INTO DELSYNC_QUEUE VALUES(1, 'DELETE FROM ITEMS WHERE ID=7', 'ITEMS')", "INSERT INTO DELSYNC_ITEM VALUES(1, 2)");
+
+            Assert.ThrowsAny<System.Exception>(() => new SyncJob().Run(1));
+            Assert.Equal(1, TestDb.Count(TestDb.Src, "DELSYNC_ITEM"));
+
+            TestDb.Exec(TestDb.Config, "UPDATE DATASYNC_DBCONN SET OFFDEL=1 WHERE ID=1");
+            Assert.ThrowsAny<System.Exception>(() => new SyncJob().Run(1));
+            Assert.Equal("0", TestDb.CurSyncTm(1));
+        }
+
+        [Fact]
         public void ServiceFactory_PicksByName()
         {
             Assert.IsType<DbSyncService>(DataSyncServiceFactory.GetService(""));

@@ -57,8 +57,8 @@ namespace Evvonex.WindowsService.DataSync
                 provider.BeginTransaction();
                 foreach (var c in queue)
                     provider.ExecuteNonQuery(c.CONTENT);
-                OnDeleteSuccess?.Invoke(maxQueueId);
                 provider.CommitTransaction();
+                OnDeleteSuccess?.Invoke(maxQueueId);
             }
         }
         /// <summary>
@@ -77,8 +77,8 @@ namespace Evvonex.WindowsService.DataSync
                         continue;
                     provider.BulkCopy(tb.TableName, tb);
                 }
-                OnUpdateSuccess?.Invoke(maxTm);
                 provider.CommitTransaction();
+                OnUpdateSuccess?.Invoke(maxTm);
             }
         }
     }
