@@ -27,7 +27,7 @@ namespace Evvonex.WindowsService.DataSync
         /// </summary>
         public string Token { get; set; }
         /// <summary>
-        /// 3.1.	时间
+        /// 时间
         /// </summary>
         public string TimeStamp { get; set; }
         /// <summary>

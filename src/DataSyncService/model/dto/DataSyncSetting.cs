@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 namespace Evvonex.WindowsService.DataSync
 {
     /// <summary>
-    /// 阶段1的一个同步配置实体
+    /// 一个同步配置实体
     /// </summary>
     public class DataSyncSetting : DataSync_Setting
     {
