@@ -52,7 +52,7 @@ namespace Evvonex.WindowsService.DataSync
 
         public Tmtype Tmtype
         {
-            get { return (Tmtype)(SYNC_TM_TYPE ?? 1); }
+            get { return (Tmtype?)SYNC_TM_TYPE ?? Tmtype.Number; }
             set { SYNC_TM_TYPE = (int)value; }
         }
 
