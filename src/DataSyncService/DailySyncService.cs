@@ -105,20 +105,15 @@ namespace Evvonex.WindowsService.DataSync
                 syncDate = curDate.AddDays(1);
             }
             if (syncDate >= DateTime.Now.Date) return;
-            int dataCnt;
-            object @params;
-            int pageInx;
-            DataTable res;
-            bool isEnd;
             while (true)
             {
-                dataCnt = cfg.DstConn.MaxAllowedDataCnt;
-                @params = new { SyncDate = syncDate };
-                pageInx = cfg.PAGEINX == null ? 0 : cfg.PAGEINX.Value + 1;
-                res = provider.SelectTable(sqlScripts[0].SqlText, @params, pageInx, dataCnt);
+                var dataCnt = cfg.DstConn.MaxAllowedDataCnt;
+                var @params = new { SyncDate = syncDate };
+                var pageInx = cfg.PAGEINX == null ? 0 : cfg.PAGEINX.Value + 1;
+                var res = provider.SelectTable(sqlScripts[0].SqlText, @params, pageInx, dataCnt);
                 res.TableName = sqlScripts[0].TBLNAME;
                 if (res.Rows.Count == 0) break;
-                isEnd = res.Rows.Count < dataCnt;
+                var isEnd = res.Rows.Count < dataCnt;
                 SyncUpdateData(cfg, res, pageInx);
                 if (isEnd) break;
             }

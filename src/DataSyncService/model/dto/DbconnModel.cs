@@ -46,7 +46,7 @@ namespace Evvonex.WindowsService.DataSync
             {
                 if (MAX_ALLOWED_CNT == null)
                 {
-                    var _ = Enum.TryParse<Dbtype>(PROVIDER, out var dp);
+                    Enum.TryParse<Dbtype>(PROVIDER, out var dp);
                     MAX_ALLOWED_CNT = sMadcMap[dp];
                 }
                 return MAX_ALLOWED_CNT.Value;

@@ -41,10 +41,8 @@ namespace Evvonex.WindowsService.DataSync
             List<WriteModel<BsonDocument>> requests = new List<WriteModel<BsonDocument>>();
             foreach (DataRow row in table.Rows)
             {
-                DeleteOneModel<BsonDocument> das = new DeleteOneModel<BsonDocument>(GetFilter(pkeys, row));
-                InsertOneModel<BsonDocument> ios = new InsertOneModel<BsonDocument>(GetInsert(table.Columns, row));
-                requests.Add(das);
-                requests.Add(ios);
+                requests.Add(new DeleteOneModel<BsonDocument>(GetFilter(pkeys, row)));
+                requests.Add(new InsertOneModel<BsonDocument>(GetInsert(table.Columns, row)));
             }
             collection.BulkWrite(requests, new BulkWriteOptions { IsOrdered = true });
         }
