@@ -22,7 +22,7 @@ namespace Evvonex.WindowsService.DataSync
     public class DataSyncJob : BfConfigurableJob
     {
 
-        private const int DEL_MPR = 1000;
+        private const int DEL_MAX_CNT = 1000;
         private static Dictionary<int?, int?> DicInterval { get; set; }
 
 
@@ -120,12 +120,12 @@ namespace Evvonex.WindowsService.DataSync
             while (true)
             {
                 string sql = string.Format("SELECT A.QUEUE_ID,A.CONTENT FROM DELSYNC_QUEUE A, DELSYNC_ITEM B WHERE A.QUEUE_ID = B.QUEUE_ID AND B.DBCONNID ={0} AND A.BZ IN({1}) ORDER BY A.QUEUE_ID", cfg.DEST, string.Join(",", tbllist));
-                var list = provider.SelectList<DataSyncQueue>(sql, null, 0, DEL_MPR);
+                var list = provider.SelectList<DataSyncQueue>(sql, null, 0, DEL_MAX_CNT);
                 if (list.Count == 0)
                 {
                     break;
                 }
-                var isLast = list.Count < DEL_MPR;//是否为最后批次
+                var isLast = list.Count < DEL_MAX_CNT;//是否为最后批次
                 int maxQueueId = list.Select(q => q.QUEUE_ID).Max();
                 service.SyncDeleteData(cfg.DstConn, list, maxQueueId);
                 if (isLast)

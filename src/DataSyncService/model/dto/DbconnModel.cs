@@ -6,7 +6,7 @@ namespace Evvonex.WindowsService.DataSync
 {
     public class DbconnModel : DataSync_Dbconn
     {
-        private static readonly Dictionary<Dbtype, int> sMadcMap = new Dictionary<Dbtype, int>()
+        private static readonly Dictionary<Dbtype, int> sMaxAllowedDataCntMap = new Dictionary<Dbtype, int>()
         {
             {Dbtype.OracleProvider,15000},
             {Dbtype.MySqlProvider,10000},
@@ -18,7 +18,7 @@ namespace Evvonex.WindowsService.DataSync
         [JsonIgnore]
         public Dictionary<Dbtype, int> DbMaxAllowedDataCntMap
         {
-            get { return sMadcMap; }
+            get { return sMaxAllowedDataCntMap; }
         }
 
         [JsonIgnore]
@@ -29,7 +29,7 @@ namespace Evvonex.WindowsService.DataSync
         }
 
         /// <summary>
-        /// 启用删除随机数同步
+        /// 启用删除数据同步
         /// </summary>
         public bool EnableRemove
         {
@@ -47,7 +47,7 @@ namespace Evvonex.WindowsService.DataSync
                 if (MAX_ALLOWED_CNT == null)
                 {
                     Enum.TryParse<Dbtype>(PROVIDER, out var dp);
-                    MAX_ALLOWED_CNT = sMadcMap[dp];
+                    MAX_ALLOWED_CNT = sMaxAllowedDataCntMap[dp];
                 }
                 return MAX_ALLOWED_CNT.Value;
             }
