@@ -111,11 +111,11 @@ namespace Evvonex.WindowsService.DataSync
         private void SyncRemoveData(DataSyncSetting cfg, IDataProvider provider, IDataSyncService service)
         {
             var tbllist = cfg.SqlScript.Select(s => string.Format("'{0}'", s.TBLNAME.ToUpper().Replace("'", "''")));
-            service.OnDeleteSuccess += new SyncSuccessEventHandler((object maxQueueId) =>
+            service.OnDeleteSuccess += maxQueueId =>
             {
                 string delSql = string.Format("DELETE FROM DELSYNC_ITEM WHERE DBCONNID={0} AND QUEUE_ID<={1} AND EXISTS(SELECT 1 FROM DELSYNC_QUEUE WHERE DELSYNC_ITEM.QUEUE_ID=DELSYNC_QUEUE.QUEUE_ID AND DELSYNC_QUEUE.BZ IN ({2}))", cfg.DEST, maxQueueId, string.Join(",", tbllist));
                 provider.ExecuteNonQuery(delSql);
-            });
+            };
 
             while (true)
             {
@@ -149,10 +149,10 @@ namespace Evvonex.WindowsService.DataSync
             if (0 == array.Length)
                 return;
             //同步服务成功时修改同步时间
-            service.OnUpdateSuccess += new SyncSuccessEventHandler((object maxtm) =>
+            service.OnUpdateSuccess += maxtm =>
             {
                 new DataSyncSetting() { ID = cfg.ID, CUR_SYNC_TM = maxtm.ToString() }.Update(pubProvider);
-            });
+            };
 
             while (true)
             {
